@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FluentRequest.Mapping;
+using FluentRequest.Parameters.Query;
+
+namespace FluentRequest
+{
+    internal sealed class GenericQueryMapper<TRequest> : IQueryMapper<TRequest>
+    {
+        private readonly IReadOnlyList<MappingFactory<TRequest>> _factories;
+
+        public GenericQueryMapper(IReadOnlyList<MappingFactory<TRequest>> factories)
+        {
+            // Two factories for the same property or field name would emit the same query key, so
+            // every such name is collected in order to report them all at once.
+            string[] propertyWithCollidingName = factories
+                .GroupBy(factory => factory.GetPropertyOrFieldName())
+                .Where(groupByName => groupByName.Count() > 1)
+                .Select(groupByName => groupByName.Key)
+                .ToArray();
+            
+            if (propertyWithCollidingName.Length > 0)
+            {
+                // The second argument is passed as the parameter name, so the hint text shows up
+                // in the exception's parameter name.
+                throw new ArgumentException($"Two or more query parameters with the same name "
+                                            + $"are defined in {string.Join("\n", propertyWithCollidingName)}",
+                    "Please use the WithQueryParameter overload to map the conflicting parameter manually");
+            }
+
+            _factories = factories;
+        }
+
+        public IReadOnlyList<QueryParameter> MapRequestToQueryParameters(TRequest request)
+        {
+            QueryParameter[] queryParameters = _factories
+                .Select(factory => factory.CreateParameter(request))
+                .Where(parameter => parameter != null)
+                .ToArray();
+
+            return queryParameters;
+        }
+
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
+using FluentRequest;
+using FluentRequest.Mapping;
+using FluentRequest.Parameters.Body;
+using FluentRequest.Parameters.Query;
+using FluentRequest.Parameters.Header;
+using FluentRequest.Parameters;
+using FluentRequest.Rules;
+
+namespace FluentRequest.Internal
+{
+    internal sealed class RequestContent : global::FluentRequest.IRequestContent
+    {
+        private readonly global::FluentRequest.RequestMethod method;
+        private readonly string endPoint;
+        private readonly global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query;
+        private readonly global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers;
+        private readonly global::FluentRequest.Parameters.Body.BodyParameter body;
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public RequestContent(global::FluentRequest.RequestMethod method, string endPoint, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers, global::FluentRequest.Parameters.Body.BodyParameter body)
+        {
+            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            this.method = method;
+            this.endPoint = endPoint;
+            this.query = query;
+            this.body = body;
+            this.headers = headers;
+        }
+
+        public RequestMethod Method
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return method;
+            }
+        }
+
+        public string EndPoint
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return endPoint;
+            }
+        }
+
+        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> Query
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return query;
+            }
+        }
+
+        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> Headers
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return headers;
+            }
+        }
+
+        public global::FluentRequest.Parameters.Body.BodyParameter Body
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return body;
+            }
+        }
+
+        /// <summary>
+        /// A new list is built on each read, so callers may modify it without touching this
+        /// content.
+        /// </summary>
+        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.RequestParameter> AllParameters
+        {
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                // Capacity is exact: every query and header entry plus one slot when a body
+                // exists, so the list never grows.
+                global::System.Collections.Generic.List<global::FluentRequest.Parameters.RequestParameter> parameters = new global::System.Collections.Generic.List<global::FluentRequest.Parameters.RequestParameter>(Query.Count + Headers.Count + (Body == null ? 0 : 1));
+                // Order is fixed as query parameters, then headers, then the body last when
+                // present.
+                parameters.AddRange(Query);
+                parameters.AddRange(Headers);
+                if (Body != null)
+                {
+                    parameters.Add(Body);
+                }
+
+                return parameters;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Immutable per-type rule produced by RequestRuleBuilder.Build; one instance serves every
+    /// request of type T.
+    /// </summary>
+    internal sealed class RequestRule<T> : global::FluentRequest.Internal.IRequestRule<T>
+    {
+        private readonly string endPoint;
+        private readonly global::FluentRequest.RequestMethod method;
+        private readonly global::FluentRequest.Internal.QueryMapper<T> queryMapper;
+        private readonly global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper;
+        private readonly global::FluentRequest.Internal.HeaderMapperSet<T> headerMappers;
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public RequestRule(string endPoint, global::FluentRequest.RequestMethod method, global::FluentRequest.Internal.QueryMapper<T> queryMapper, global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper, global::FluentRequest.Internal.HeaderMapperSet<T> headerMappers)
+        {
+            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            this.endPoint = endPoint;
+            this.method = method;
+            this.queryMapper = queryMapper;
+            this.bodyMapper = bodyMapper;
+            this.headerMappers = headerMappers;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public global::FluentRequest.IRequestContent CreateContent(T request)
+        {
+            // Query and body are built before headers because header mappers receive both, for
+            // example to derive headers from the final body.
+            global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query = queryMapper.CreateQuery(request);
+            global::FluentRequest.Parameters.Body.BodyParameter body = bodyMapper.CreateBodyFor(request);
+            // A null mapper set means no header rules were registered; an empty array is then used
+            // so Headers is never null.
+            global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers = headerMappers?.CreateHeaders(request, endPoint, method, query, body) ?? new global::FluentRequest.Parameters.Header.HeaderParameter[0];
+            return new global::FluentRequest.Internal.RequestContent(method, endPoint, query, headers, body);
+        }
+    }
+
+    /// <summary>
+    /// Collects fluent configuration for one request type; nothing is validated until Build, except
+    /// null arguments at the point they are passed.
+    /// </summary>
+    internal sealed class RequestRuleBuilder<T> : FluentRequest.Rules.IRequestRuleBuilder<T>
+    {
+        private string endPoint;
+        private FluentRequest.RequestMethod? method;
+        private List<QueryParameterRule<T>> parameterRules;
+        private List<FluentRequest.Mapping.IHeaderMapper<T>> headerMappers;
+        private FluentRequest.Mapping.IBodyMapper<T> bodyMapper;
+        private readonly FluentRequest.Internal.RuleContext context;
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public RequestRuleBuilder(global::FluentRequest.Internal.RuleContext context)
+        {
+            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            this.context = context;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private FluentRequest.Internal.RuleContext GetContext()
+        {
+            return context;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private List<QueryParameterRule<T>> GetParameterRules()
+        {
+            // Lists are created only on first use, so a null list in Build means that kind of rule
+            // was never added.
+            return parameterRules ?? (parameterRules = new List<QueryParameterRule<T>>());
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private System.Collections.Generic.List<FluentRequest.Mapping.IHeaderMapper<T>> GetHeaderMappers()
+        {
+            return headerMappers ?? (headerMappers = new System.Collections.Generic.List<FluentRequest.Mapping.IHeaderMapper<T>>());
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasEndpoint(string endpoint)
+        {
+            endPoint = endpoint ?? throw new System.ArgumentNullException(ResourceStrings.Get(0));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasMethod(FluentRequest.RequestMethod method)
+        {
+            this.method = method;
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasBodyBuiltBy(FluentRequest.Mapping.IBodyMapper<T> mapper)
+        {
+            bodyMapper = mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasConstantParameter(string name, string value)
+        {
+            // Constant and selector-based parameters share one list, so query parameters come out
+            // in the order they were declared.
+            GetParameterRules().Add(new ConstantQueryParameterRule<T>(name, value));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Parameters.Query.IQueryParameterBuilder<T, TValue> HasParameter<TValue>(System.Linq.Expressions.Expression<System.Func<T, TValue>> selector)
+        {
+            if (selector == null)
+            {
+                throw new System.ArgumentNullException(ResourceStrings.Get(36));
+            }
+
+            // The returned builder is stored before the caller finishes configuring it; its
+            // settings are read later, when Build calls CreateMapper.
+            var builder = new FluentRequest.Internal.QueryParameterRuleBuilder<T, TValue>(GetContext(), selector);
+            GetParameterRules().Add(builder);
+            return builder;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasConstantHeader(string name, string value)
+        {
+            // Constant headers are wrapped to the typed mapper shape so all header mappers run in
+            // a single ordered list.
+            GetHeaderMappers().Add(FluentRequest.Internal.HeaderMappers.ForRequest<T>(new FluentRequest.Internal.ConstantHeaderMapper(name, value)));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasHeadersBuiltBy(FluentRequest.Mapping.IHeaderMapper<T> mapper)
+        {
+            GetHeaderMappers().Add(mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20)));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Rules.IRequestRuleBuilder<T> HasHeadersBuiltBy(FluentRequest.Mapping.IHeaderMapper mapper)
+        {
+            // An untyped mapper is adapted to T; it is added after the null check, so a null never
+            // enters the list.
+            GetHeaderMappers().Add(FluentRequest.Internal.HeaderMappers.ForRequest<T>(mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20))));
+            return this;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Internal.RequestRule<T> Build()
+        {
+            string endPointValue = endPoint;
+            if (endPointValue == null)
+            {
+                // An endpoint is the only required setting; Build fails here if HasEndpoint was
+                // never called.
+                throw new System.InvalidOperationException(ResourceStrings.Get(72));
+            }
+
+            // Without HasMethod the method falls back to the enum's default value rather than
+            // failing.
+            global::FluentRequest.RequestMethod methodValue = method.GetValueOrDefault();
+            FluentRequest.Internal.QueryMapper<T> queryMapper;
+            FluentRequest.Mapping.IBodyMapper<T> bodyMapperValue;
+            FluentRequest.Internal.HeaderMapperSet<T> headerMapperSet;
+            if (parameterRules != null)
+            {
+                // ToArray evaluates every parameter rule now, so later changes to the builder do
+                // not affect the built rule.
+                queryMapper = new CompositeQueryMapper<T>(parameterRules.Select(BuildParameterMapper).ToArray());
+            }
+            else
+            {
+                queryMapper = new EmptyQueryMapper<T>();
+            }
+
+            // Missing body configuration becomes an empty body mapper, so CreateContent can call
+            // it unconditionally.
+            bodyMapperValue = bodyMapper ?? new EmptyBodyMapper<T>();
+            // Left null when no header rule exists; CreateContent handles that case with an empty
+            // header list.
+            headerMapperSet = headerMappers == null ? null : new HeaderMapperSet<T>(headerMappers);
+            return new FluentRequest.Internal.RequestRule<T>(endPointValue, methodValue, queryMapper, bodyMapperValue, headerMapperSet);
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public FluentRequest.Internal.QueryParameterMapper<T> BuildParameterMapper(FluentRequest.Internal.QueryParameterRule<T> rule)
+        {
+            // A null rule can only get here through the public BuildParameterMapper, since the
+            // builder never adds null rules itself.
+            if (rule != null)
+            {
+                return rule.CreateMapper();
+            }
+
+            throw new InvalidOperationException();
+        }
+    }
+}

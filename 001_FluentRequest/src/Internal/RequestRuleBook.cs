@@ -1,0 +1,71 @@
+using FluentRequest.Rules;
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace FluentRequest.Internal
+{
+    /// <summary>
+    /// Holds one built rule per request type, keyed by Type and stored as object; RequestType sets
+    /// the target that a following HasSameRuleAs copies into.
+    /// </summary>
+    internal sealed class RequestRuleBook : IRequestRuleBook, IRequestTypeConfigurator
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IRequestRuleBook HasSameRuleAs<TRequest>()
+        {
+            // Copies the rule already stored for TRequest under the type chosen by RequestType, so
+            // TRequest must be applied first; a missing entry throws, and reusing a type already
+            // present throws from Dictionary.Add.
+            this.rules.Add(this.currentRequestType ?? throw new InvalidOperationException(StringTable.Get(118)), this.rules[typeof(TRequest)]);
+            return this;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public RequestRule<TRequest> GetRule<TRequest>()
+        {
+            // The cast fails when TRequest was registered through HasSameRuleAs with another
+            // type's rule, because the stored object is then a rule for that other type.
+            return (RequestRule<TRequest>)this.rules[typeof(TRequest)] ?? throw new InvalidOperationException();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IRequestRuleBook Apply<TRequest>(IRequestConfiguration<TRequest> configuration)
+        {
+            RequestRuleBuilder<TRequest> builder = new RequestRuleBuilder<TRequest>(RequestRuleBook.sharedFormatter);
+            configuration.Configure(builder);
+            // Each request type can be applied only once; a second Apply for the same type throws
+            // from Dictionary.Add.
+            this.rules.Add(typeof(TRequest), builder.Build());
+            return this;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static RequestRuleBook()
+        {
+            ModuleInitializer.EnsureInitialized();
+            // One formatter instance is shared by every rule book and every builder.
+            RequestRuleBook.sharedFormatter = new DefaultValueFormatter();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IRequestTypeConfigurator RequestType<TRequest>()
+        {
+            this.currentRequestType = typeof(TRequest);
+            return this;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public RequestRuleBook()
+        {
+            ModuleInitializer.EnsureInitialized();
+            this.rules = new Dictionary<Type, object>();
+        }
+
+        private static readonly IValueFormatter sharedFormatter;
+
+        private readonly Dictionary<Type, object> rules;
+
+        private Type currentRequestType;
+    }
+}

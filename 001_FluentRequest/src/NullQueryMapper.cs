@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using FluentRequest.Parameters.Query;
+
+namespace FluentRequest
+{
+    internal sealed class NullQueryMapper<TRequest> : IQueryMapper<TRequest>
+    {
+        public IReadOnlyList<QueryParameter> MapRequestToQueryParameters(TRequest request)
+        {
+            // Returns an empty list, never null, so callers can enumerate the result without a
+            // check.
+            return new QueryParameter[0];
+        }
+    }
+}
