@@ -21,10 +21,10 @@ namespace QUATALOR.Services.Messages
         public int MessageId { get; set; }
 
         /// <summary>
-        /// Static, so protobuf-net never serializes it; it has no initializer or setter here, so it
-        /// reads as null unless set by a static constructor elsewhere in the type.
+        /// Static, so protobuf-net never serializes it; it gives the message's own name, as the
+        /// address messages' MsgType does.
         /// </summary>
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(req_msgbody_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -44,7 +44,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(3, IsRequired = true)]
         public int MsgId { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(rsp_msgbody_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -61,7 +61,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(2, IsRequired = true)]
         public QUATALOR.Services.Messages.MessageType[] MessageTypes { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(rsp_msgtypes_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -74,7 +74,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(2, IsRequired = true)]
         public string[] RmClients { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(rsp_rmclients_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -100,7 +100,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(5, IsRequired = true)]
         public short MsgTypeId { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(req_editmsg_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -122,7 +122,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(5, IsRequired = true)]
         public short MsgTypeId { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(rsp_editedmsg_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -135,7 +135,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(2, IsRequired = true)]
         public int MessageId { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(req_delmsg_msg);
     }
 
     [global::ProtoBuf.ProtoContract()]
@@ -148,7 +148,7 @@ namespace QUATALOR.Services.Messages
         [global::ProtoBuf.ProtoMember(2, IsRequired = true)]
         public int MessageId { get; set; }
 
-        public static string MsgType { get; }
+        public static string MsgType { get; } = nameof(rsp_deletedmsg_msg);
     }
 }
 
