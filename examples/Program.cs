@@ -1,1 +1,2 @@
+RequestsExample.Run();
 ContractsExample.Run();

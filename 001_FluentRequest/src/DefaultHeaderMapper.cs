@@ -24,7 +24,7 @@ namespace FluentRequest
                 throw new ArgumentException($"{nameof(headerName)} cannot be empty or contain whitespaces only", nameof(headerName));
             
             if (string.IsNullOrEmpty(headerValue))
-                throw new ArgumentException($"{nameof(headerName)} cannot be null or empty", nameof(headerValue));
+                throw new ArgumentException($"{nameof(headerValue)} cannot be null or empty", nameof(headerValue));
 
             _headerName = headerName;
             _headerValue = headerValue;

@@ -6,16 +6,16 @@ using FluentRequest.Parameters.Query;
 
 namespace FluentRequest
 {
-    internal sealed class GenericQueryMapper<TRequest> : IQueryMapper<TRequest>
+    internal sealed class GenericQueryMapper<TRequest> : Accessors.IQueryMapper<TRequest>
     {
-        private readonly IReadOnlyList<MappingFactory<TRequest>> _factories;
+        private readonly IReadOnlyList<Accessors.IQueryParameterMapper<TRequest>> _factories;
 
-        public GenericQueryMapper(IReadOnlyList<MappingFactory<TRequest>> factories)
+        public GenericQueryMapper(IReadOnlyList<Accessors.IQueryParameterMapper<TRequest>> factories)
         {
             // Two factories for the same property or field name would emit the same query key, so
             // every such name is collected in order to report them all at once.
             string[] propertyWithCollidingName = factories
-                .GroupBy(factory => factory.GetPropertyOrFieldName())
+                .GroupBy(factory => factory.Name)
                 .Where(groupByName => groupByName.Count() > 1)
                 .Select(groupByName => groupByName.Key)
                 .ToArray();
@@ -32,7 +32,7 @@ namespace FluentRequest
             _factories = factories;
         }
 
-        public IReadOnlyList<QueryParameter> MapRequestToQueryParameters(TRequest request)
+        public IReadOnlyList<QueryParameter> CreateQuery(TRequest request)
         {
             QueryParameter[] queryParameters = _factories
                 .Select(factory => factory.CreateParameter(request))

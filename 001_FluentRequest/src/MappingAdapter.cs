@@ -7,7 +7,7 @@ using FluentRequest.Parameters.Query;
 namespace FluentRequest
 {
     /// <inheritdoc />
-    internal sealed class MappingAdapter : IMappingAdapter
+    internal sealed class MappingAdapter : Accessors.IGenericStringifier
     {
         /// <summary>
         /// A null request gives an empty string rather than null, so callers never receive null

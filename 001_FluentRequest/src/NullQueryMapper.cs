@@ -3,9 +3,9 @@ using FluentRequest.Parameters.Query;
 
 namespace FluentRequest
 {
-    internal sealed class NullQueryMapper<TRequest> : IQueryMapper<TRequest>
+    internal sealed class NullQueryMapper<TRequest> : Accessors.IQueryMapper<TRequest>
     {
-        public IReadOnlyList<QueryParameter> MapRequestToQueryParameters(TRequest request)
+        public IReadOnlyList<QueryParameter> CreateQuery(TRequest request)
         {
             // Returns an empty list, never null, so callers can enumerate the result without a
             // check.

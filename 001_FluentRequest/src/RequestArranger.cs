@@ -34,13 +34,13 @@ namespace FluentRequest
             // Rules are registered lazily on first Arrange rather than in the constructor, so
             // Configure never runs on a partly constructed subclass.
             EnsureConfigured();
-            return ruleBook.GetRule<T>().CreateContent(request);
+            return ruleBook.GetRule<T>().Build(request);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected RequestArranger()
         {
-            RuntimeGuard.Initialize();
+            Accessors.InitializationHelper.Initialize();
             ruleBook = new RequestRuleBook();
         }
     }

@@ -10,6 +10,7 @@ using FluentRequest.Parameters.Query;
 using FluentRequest.Parameters.Header;
 using FluentRequest.Parameters;
 using FluentRequest.Rules;
+using ResourceStrings = FluentRequest.Internal.StringTable;
 
 namespace FluentRequest.Internal
 {
@@ -24,7 +25,7 @@ namespace FluentRequest.Internal
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public RequestContent(global::FluentRequest.RequestMethod method, string endPoint, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers, global::FluentRequest.Parameters.Body.BodyParameter body)
         {
-            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            global::FluentRequest.Accessors.InitializationHelper.Initialize();
             this.method = method;
             this.endPoint = endPoint;
             this.query = query;
@@ -107,18 +108,18 @@ namespace FluentRequest.Internal
     /// Immutable per-type rule produced by RequestRuleBuilder.Build; one instance serves every
     /// request of type T.
     /// </summary>
-    internal sealed class RequestRule<T> : global::FluentRequest.Internal.IRequestRule<T>
+    internal sealed class RequestRule<T> : global::FluentRequest.Accessors.IRequestContentBuilder<T>
     {
         private readonly string endPoint;
         private readonly global::FluentRequest.RequestMethod method;
-        private readonly global::FluentRequest.Internal.QueryMapper<T> queryMapper;
+        private readonly global::FluentRequest.Accessors.IQueryMapper<T> queryMapper;
         private readonly global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper;
-        private readonly global::FluentRequest.Internal.HeaderMapperSet<T> headerMappers;
+        private readonly global::FluentRequest.CompoundHeaderMapper<T> headerMappers;
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public RequestRule(string endPoint, global::FluentRequest.RequestMethod method, global::FluentRequest.Internal.QueryMapper<T> queryMapper, global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper, global::FluentRequest.Internal.HeaderMapperSet<T> headerMappers)
+        public RequestRule(string endPoint, global::FluentRequest.RequestMethod method, global::FluentRequest.Accessors.IQueryMapper<T> queryMapper, global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper, global::FluentRequest.CompoundHeaderMapper<T> headerMappers)
         {
-            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            global::FluentRequest.Accessors.InitializationHelper.Initialize();
             this.endPoint = endPoint;
             this.method = method;
             this.queryMapper = queryMapper;
@@ -127,7 +128,7 @@ namespace FluentRequest.Internal
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public global::FluentRequest.IRequestContent CreateContent(T request)
+        public global::FluentRequest.IRequestContent Build(T request)
         {
             // Query and body are built before headers because header mappers receive both, for
             // example to derive headers from the final body.
@@ -148,30 +149,30 @@ namespace FluentRequest.Internal
     {
         private string endPoint;
         private FluentRequest.RequestMethod? method;
-        private List<QueryParameterRule<T>> parameterRules;
+        private List<FluentRequest.Accessors.IQueryParameterMapperFactory<T>> parameterRules;
         private List<FluentRequest.Mapping.IHeaderMapper<T>> headerMappers;
         private FluentRequest.Mapping.IBodyMapper<T> bodyMapper;
-        private readonly FluentRequest.Internal.RuleContext context;
+        private readonly FluentRequest.Accessors.IGenericStringifier context;
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public RequestRuleBuilder(global::FluentRequest.Internal.RuleContext context)
+        public RequestRuleBuilder(global::FluentRequest.Accessors.IGenericStringifier context)
         {
-            global::FluentRequest.Internal.RuntimeGuard.Initialize();
+            global::FluentRequest.Accessors.InitializationHelper.Initialize();
             this.context = context;
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private FluentRequest.Internal.RuleContext GetContext()
+        private FluentRequest.Accessors.IGenericStringifier GetContext()
         {
             return context;
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private List<QueryParameterRule<T>> GetParameterRules()
+        private List<FluentRequest.Accessors.IQueryParameterMapperFactory<T>> GetParameterRules()
         {
             // Lists are created only on first use, so a null list in Build means that kind of rule
             // was never added.
-            return parameterRules ?? (parameterRules = new List<QueryParameterRule<T>>());
+            return parameterRules ?? (parameterRules = new List<FluentRequest.Accessors.IQueryParameterMapperFactory<T>>());
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -206,7 +207,7 @@ namespace FluentRequest.Internal
         {
             // Constant and selector-based parameters share one list, so query parameters come out
             // in the order they were declared.
-            GetParameterRules().Add(new ConstantQueryParameterRule<T>(name, value));
+            GetParameterRules().Add(new ConstantQueryParameterRuleBuilder<T>(name, value));
             return this;
         }
 
@@ -220,7 +221,7 @@ namespace FluentRequest.Internal
 
             // The returned builder is stored before the caller finishes configuring it; its
             // settings are read later, when Build calls CreateMapper.
-            var builder = new FluentRequest.Internal.QueryParameterRuleBuilder<T, TValue>(GetContext(), selector);
+            var builder = new FluentRequest.Internal.PropertyQueryParameterBuilder<T, TValue>(GetContext(), selector);
             GetParameterRules().Add(builder);
             return builder;
         }
@@ -230,7 +231,7 @@ namespace FluentRequest.Internal
         {
             // Constant headers are wrapped to the typed mapper shape so all header mappers run in
             // a single ordered list.
-            GetHeaderMappers().Add(FluentRequest.Internal.HeaderMappers.ForRequest<T>(new FluentRequest.Internal.ConstantHeaderMapper(name, value)));
+            GetHeaderMappers().Add(new FluentRequest.DefaultHeaderMapper(name, value).AsTyped<T>());
             return this;
         }
 
@@ -246,7 +247,7 @@ namespace FluentRequest.Internal
         {
             // An untyped mapper is adapted to T; it is added after the null check, so a null never
             // enters the list.
-            GetHeaderMappers().Add(FluentRequest.Internal.HeaderMappers.ForRequest<T>(mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20))));
+            GetHeaderMappers().Add((mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20))).AsTyped<T>());
             return this;
         }
 
@@ -264,31 +265,31 @@ namespace FluentRequest.Internal
             // Without HasMethod the method falls back to the enum's default value rather than
             // failing.
             global::FluentRequest.RequestMethod methodValue = method.GetValueOrDefault();
-            FluentRequest.Internal.QueryMapper<T> queryMapper;
+            FluentRequest.Accessors.IQueryMapper<T> queryMapper;
             FluentRequest.Mapping.IBodyMapper<T> bodyMapperValue;
-            FluentRequest.Internal.HeaderMapperSet<T> headerMapperSet;
+            FluentRequest.CompoundHeaderMapper<T> headerMapperSet;
             if (parameterRules != null)
             {
                 // ToArray evaluates every parameter rule now, so later changes to the builder do
                 // not affect the built rule.
-                queryMapper = new CompositeQueryMapper<T>(parameterRules.Select(BuildParameterMapper).ToArray());
+                queryMapper = new GenericQueryMapper<T>(parameterRules.Select(BuildParameterMapper).ToArray());
             }
             else
             {
-                queryMapper = new EmptyQueryMapper<T>();
+                queryMapper = new NullQueryMapper<T>();
             }
 
             // Missing body configuration becomes an empty body mapper, so CreateContent can call
             // it unconditionally.
-            bodyMapperValue = bodyMapper ?? new EmptyBodyMapper<T>();
+            bodyMapperValue = bodyMapper ?? new NullBodyMapper<T>();
             // Left null when no header rule exists; CreateContent handles that case with an empty
             // header list.
-            headerMapperSet = headerMappers == null ? null : new HeaderMapperSet<T>(headerMappers);
+            headerMapperSet = headerMappers == null ? null : new CompoundHeaderMapper<T>(headerMappers);
             return new FluentRequest.Internal.RequestRule<T>(endPointValue, methodValue, queryMapper, bodyMapperValue, headerMapperSet);
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public FluentRequest.Internal.QueryParameterMapper<T> BuildParameterMapper(FluentRequest.Internal.QueryParameterRule<T> rule)
+        public FluentRequest.Accessors.IQueryParameterMapper<T> BuildParameterMapper(FluentRequest.Accessors.IQueryParameterMapperFactory<T> rule)
         {
             // A null rule can only get here through the public BuildParameterMapper, since the
             // builder never adds null rules itself.

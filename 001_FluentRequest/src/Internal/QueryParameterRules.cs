@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace FluentRequest.Internal
 {
-    internal sealed class ConstantQueryParameterRule<TRequest> : IQueryParameterRule<TRequest>
+    internal sealed class ConstantQueryParameterRule<TRequest> : Accessors.IQueryParameterMapper<TRequest>
     {
         public string Name
         {
@@ -20,7 +20,7 @@ namespace FluentRequest.Internal
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public QueryParameter Build(TRequest request)
+        public QueryParameter CreateParameter(TRequest request)
         {
             // Returns the same instance on every call, whatever the request, so callers share one
             // parameter object.
@@ -30,7 +30,7 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConstantQueryParameterRule(string name, string value)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             this.name = name;
             this.parameter = new QueryParameter(name, value);
         }
@@ -40,10 +40,10 @@ namespace FluentRequest.Internal
         private readonly QueryParameter parameter;
     }
 
-    internal sealed class ConstantQueryParameterRuleBuilder<TRequest> : IQueryParameterRuleBuilder<TRequest>
+    internal sealed class ConstantQueryParameterRuleBuilder<TRequest> : Accessors.IQueryParameterMapperFactory<TRequest>
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IQueryParameterRule<TRequest> BuildRule()
+        public Accessors.IQueryParameterMapper<TRequest> CreateMapper()
         {
             return new ConstantQueryParameterRule<TRequest>(this.name, this.value);
         }
@@ -51,7 +51,7 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConstantQueryParameterRuleBuilder(string name, string value)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             if (string.IsNullOrWhiteSpace(name))
             {
                 throw new ArgumentException(StringTable.Get(172), StringTable.Get(208));
@@ -81,14 +81,14 @@ namespace FluentRequest.Parameters.Query
         [MethodImpl(MethodImplOptions.NoInlining)]
         public QueryParameter(string name, string value) : base(name, value, RequestParameterType.Query)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
         }
     }
 }
 
 namespace FluentRequest.Internal
 {
-    internal sealed class PropertyQueryParameterRule<TRequest, TValue> : IQueryParameterRule<TRequest>
+    internal sealed class PropertyQueryParameterRule<TRequest, TValue> : Accessors.IQueryParameterMapper<TRequest>
     {
         public string Name
         {
@@ -100,7 +100,7 @@ namespace FluentRequest.Internal
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public QueryParameter Build(TRequest request)
+        public QueryParameter CreateParameter(TRequest request)
         {
             TValue value = this.valueAccessor(request);
             // With skipDefaults, a value equal to default(TValue) yields no parameter, for example
@@ -117,7 +117,7 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PropertyQueryParameterRule(string name, Func<TValue, string> serializer, Func<TRequest, TValue> valueAccessor, bool skipDefaults)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             this.name = name;
             this.serializer = serializer;
             this.valueAccessor = valueAccessor;
@@ -133,12 +133,12 @@ namespace FluentRequest.Internal
         private readonly string name;
     }
 
-    internal sealed class PropertyQueryParameterBuilder<TRequest, TValue> : IQueryParameterBuilder<TRequest, TValue>, IQueryParameterRuleBuilder<TRequest>
+    internal sealed class PropertyQueryParameterBuilder<TRequest, TValue> : IQueryParameterBuilder<TRequest, TValue>, Accessors.IQueryParameterMapperFactory<TRequest>
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public PropertyQueryParameterBuilder(IValueFormatter formatter, Expression<Func<TRequest, TValue>> valueExpression)
+        public PropertyQueryParameterBuilder(Accessors.IGenericStringifier formatter, Expression<Func<TRequest, TValue>> valueExpression)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             // Defaults are skipped unless IncludeDefaults is called.
             this.skipDefaults = true;
             this.valueExpression = valueExpression;
@@ -178,6 +178,12 @@ namespace FluentRequest.Internal
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public IQueryParameterBuilder<TRequest, TValue> SerializedUsing<T>() where T : IValueStringifier<TValue>, new()
+        {
+            return this.SerializedUsing(new T());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public IQueryParameterBuilder<TRequest, TValue> IncludeDefaults()
         {
             this.skipDefaults = false;
@@ -185,14 +191,14 @@ namespace FluentRequest.Internal
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IQueryParameterRule<TRequest> BuildRule()
+        public Accessors.IQueryParameterMapper<TRequest> CreateMapper()
         {
             // An explicit WithName wins; otherwise the name comes from the accessed member, for
             // example r => r.Page gives "Page".
             string text = this.name ?? this.GetMemberName();
             // Without a custom serializer, the shared formatter's Stringify for TValue is used.
             Func<TValue, string> func = this.serializer ?? new Func<TValue, string>(this.formatter.Stringify<TValue>);
-            // The expression is compiled on every BuildRule call, so the builder should be built
+            // The expression is compiled on every CreateMapper call, so the builder should be built
             // only once.
             return new PropertyQueryParameterRule<TRequest, TValue>(text, func, this.valueExpression.Compile(), this.skipDefaults);
         }
@@ -212,7 +218,7 @@ namespace FluentRequest.Internal
             return memberExpression.Member.Name;
         }
 
-        private readonly IValueFormatter formatter;
+        private readonly Accessors.IGenericStringifier formatter;
 
         private readonly Expression<Func<TRequest, TValue>> valueExpression;
 

@@ -22,11 +22,11 @@ namespace FluentRequest.Internal
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public RequestRule<TRequest> GetRule<TRequest>()
+        public Accessors.IRequestContentBuilder<TRequest> GetRule<TRequest>()
         {
-            // The cast fails when TRequest was registered through HasSameRuleAs with another
-            // type's rule, because the stored object is then a rule for that other type.
-            return (RequestRule<TRequest>)this.rules[typeof(TRequest)] ?? throw new InvalidOperationException();
+            // Read through the contravariant interface, so a type registered through HasSameRuleAs
+            // with a base type's rule is arranged with that rule.
+            return (Accessors.IRequestContentBuilder<TRequest>)this.rules[typeof(TRequest)] ?? throw new InvalidOperationException();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -43,9 +43,9 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         static RequestRuleBook()
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             // One formatter instance is shared by every rule book and every builder.
-            RequestRuleBook.sharedFormatter = new DefaultValueFormatter();
+            RequestRuleBook.sharedFormatter = new MappingAdapter();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -58,11 +58,11 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public RequestRuleBook()
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             this.rules = new Dictionary<Type, object>();
         }
 
-        private static readonly IValueFormatter sharedFormatter;
+        private static readonly Accessors.IGenericStringifier sharedFormatter;
 
         private readonly Dictionary<Type, object> rules;
 

@@ -12,7 +12,7 @@ namespace FluentRequest.Parameters
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal RequestParameter(string name, string value, RequestParameterType type)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
             // Whitespace-only names are rejected as well as null or empty ones, yet the value is
             // not checked, so it may be null or empty.
             if (string.IsNullOrWhiteSpace(name))

@@ -11,7 +11,7 @@ namespace FluentRequest.Parameters.Body
         [MethodImpl(MethodImplOptions.NoInlining)]
         public BodyParameter(string name, string value) : base(name, value, RequestParameterType.Body)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
         }
     }
 }

@@ -11,7 +11,7 @@ namespace FluentRequest.Parameters.Header
         [MethodImpl(MethodImplOptions.NoInlining)]
         public HeaderParameter(string name, string value) : base(name, value, RequestParameterType.Header)
         {
-            ModuleInitializer.EnsureInitialized();
+            Accessors.InitializationHelper.Initialize();
         }
     }
 }
