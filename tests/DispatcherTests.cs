@@ -68,7 +68,7 @@ public class Dispatch : IClassFixture<ServerFixture>
     readonly ServerFixture server;
     public Dispatch(ServerFixture server) { this.server = server; }
 
-    public static void Until(Func<bool> condition, string what)
+    internal static void Until(Func<bool> condition, string what)
     {
         var watch = Stopwatch.StartNew();
         while (!condition() && watch.ElapsedMilliseconds < 10000) Thread.Sleep(20);

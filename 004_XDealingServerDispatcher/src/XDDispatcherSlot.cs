@@ -422,9 +422,9 @@ namespace XDealingServerDispatcher
 
             CloseConnection();
             ResetConnectionState();
+            RetryConnection();
             NotifyMessage("connection lost");
             HandleStateChange(SlotState.Disconnected);
-            RetryConnection();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ClearContracts()

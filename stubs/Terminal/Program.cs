@@ -95,7 +95,7 @@ viewonly SLOT on|off | resetportfolio SLOT on|off | control MILLISECONDS on|off 
 layer SLOT CONTRACT [EVENT,...] | close CONTRACT | book CONTRACT | params CONTRACT
 buy|sell CONTRACT PRICE AMOUNT [ioc] | cancel CONTRACT ID | block | unblock
 stop CONTRACT buy|sell PRICE AMOUNT [loss|profit] [market|limit] [RANGE] | unstop CONTRACT ID [loss|profit]
-candles|clusters CONTRACT SECONDS [MINUTES-BACK] | save | reset | quit";
+candles|clusters CONTRACT SECONDS [MINUTES-BACK] | save | load | reset | quit";
 
     IDispatcherSlot Slot(string number) => dispatcher.GetSlot(int.Parse(number) - 1);
 
@@ -148,6 +148,7 @@ candles|clusters CONTRACT SECONDS [MINUTES-BACK] | save | reset | quit";
                 Print("sent: " + (w[0] == "candles" ? layers[w[1]].RequestCandles(this, timeframe, start, null) : layers[w[1]].RequestClusters(this, timeframe, start, null)));
                 break;
             case "save": SettingsCenter.SaveAll(); break;
+            case "load": SettingsCenter.LoadAll(); Show("slots"); break;
             case "reset": dispatcher.ResetLoginData(); Show("slots"); break;
             default: Print("? type help"); break;
         }
