@@ -296,7 +296,6 @@ namespace XDealingServerDispatcher
             isPingPending = false;
             isReplicationDone = false;
             isContractsLoaded = false;
-            isReceiving = false;
             connectedEvent.Reset();
             connectionTimer.Stop();
             ResetReaders();
@@ -309,7 +308,7 @@ namespace XDealingServerDispatcher
                 tcpClient?.Close();
                 tcpClient = null;
                 networkStream = null;
-                connectionStream = sendStream = receiveStream = null;
+                connectionStream = null;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -351,7 +350,7 @@ namespace XDealingServerDispatcher
 
             SetKeepAliveValues(client.Client, true, 30000, 5000);
             networkStream = client.GetStream();
-            connectionStream = sendStream = receiveStream = networkStream;
+            connectionStream = networkStream;
             OnConnected();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -642,7 +641,7 @@ namespace XDealingServerDispatcher
         public DateTimeOffset ServerTime { [MethodImpl(MethodImplOptions.NoInlining)] get { return serverTimeHelper.Now; } }
         public IServerInfo PublicServerInfo { [MethodImpl(MethodImplOptions.NoInlining)] get { return ServerInfo; } [MethodImpl(MethodImplOptions.NoInlining)] set { if (value == null || IsServerVisible(value as XDServerInfoObject)) ServerInfo = (XDServerInfoObject)value; } }
         public event ServerInfoDel ServerInfoChanged { [MethodImpl(MethodImplOptions.NoInlining)] add { serverInfoHandler += value; } [MethodImpl(MethodImplOptions.NoInlining)] remove { serverInfoHandler -= value; } }
-        internal XDServerInfoObject ServerInfo { [MethodImpl(MethodImplOptions.NoInlining)] get { return serverInfo; } [MethodImpl(MethodImplOptions.NoInlining)] set { serverInfo = value; isServerInfoUpdated = true; serverInfoHandler?.Invoke(this, value); } }
+        internal XDServerInfoObject ServerInfo { [MethodImpl(MethodImplOptions.NoInlining)] get { return serverInfo; } [MethodImpl(MethodImplOptions.NoInlining)] set { serverInfo = value; serverInfoHandler?.Invoke(this, value); } }
         public bool AutoConnect { [MethodImpl(MethodImplOptions.NoInlining)] get { return autoConnect; } [MethodImpl(MethodImplOptions.NoInlining)] set { autoConnect = value; } }
         public bool IsConnected { [MethodImpl(MethodImplOptions.NoInlining)] get { return isAuthorized; } }
         public bool IsTryingToConnect { [MethodImpl(MethodImplOptions.NoInlining)] get { return isConnecting || isReconnecting; } }
@@ -1080,7 +1079,6 @@ namespace XDealingServerDispatcher
         {
             BinaryReader reader = sessionReader = new BinaryReader(stream);
             serverTimeHelper.Update(reader.ReadDateTime());
-            isServerTimeSynced = true;
             long session = SelectLongReader(reader.ReadByte())(reader);
             features = (DispatcherSlotFeature)reader.ReadInt32();
             finDataUpdateType = (FinDataUpdateType)reader.ReadByte();
@@ -1295,7 +1293,6 @@ namespace XDealingServerDispatcher
 
                 stream.ReadExactly(receiveBuffer, got, Frame.HeaderSize - got);
                 Frame.Complete(stream, receiveBuffer, out kind, out payload);
-                isReceiving = true;
             }
             catch (Exception)
             {
@@ -1491,8 +1488,6 @@ namespace XDealingServerDispatcher
             stock.SellAmounts = sell.Select(l => l.Value).ToArray();
             Array.Sort(stock.BuyPrices, stock.BuyAmounts, new ComparerDescending());
             Array.Sort(stock.SellPrices, stock.SellAmounts, new ComparerAscending());
-            lastStock = stock;
-            isStockReceived = true;
             FindLayer(stock.Security)?.OnOrderStockUpdate(stock);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
