@@ -288,6 +288,34 @@ public class Dispatch : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public void PendingOrdersFollowTheReplication()
+    {
+        for (int run = 0; run < 2; run++)
+        {
+            var (dispatcher, terminal) = Load();
+            IDispatcherSlot slot = Connect(dispatcher, 2, "carol", "carol-pw");
+            ILayer layer = slot.InvokeLayer(slot.ContractsTable["ETHUSD"]);
+            layer.AddLayerEventsReceiver(terminal);
+            dispatcher.TradingIsBlocked = false;
+            terminal.Wait("replication False");
+            if (run == 0)
+            {
+                for (int i = 0; i < 5; i++) layer.SendOrder(OrderAction.Buy, 3000 - i, 1, OrderFlags.None);
+                slot.DisconnectManually();
+                terminal.Lines.Clear();
+                slot.ConnectManually();
+                terminal.Wait("replication False");
+            }
+
+            int resting = terminal.Lines.Count(l => l.StartsWith("replicated"));
+            for (int i = resting; i < 5; i++) Assert.True(layer.SendOrder(OrderAction.Buy, 2990 - i, 1, OrderFlags.None));
+            Until(() => layer.IsStockReceived && layer.LastStock.BuyPrices.Count(p => p <= 3000) == 5, "five resting orders");
+            Assert.False(layer.SendOrder(OrderAction.Buy, 2980, 1, OrderFlags.None));
+            dispatcher.Stop();
+        }
+    }
+
+    [Fact]
     public void HistoryFromTheServersTrades()
     {
         Assert.Equal(TimeSpan.FromMinutes(5), XDDispatcherSlot.ConvertTimeframe(TimeFrame.Minute5));

@@ -949,6 +949,11 @@ namespace XDealingServerDispatcher
             isReplicationDone = false;
             foreach (XDLayer layer in all)
             {
+                lock (layer.pendingOrders)
+                {
+                    layer.pendingOrders.Clear();
+                }
+
                 layer.OnReplicationBegin();
             }
 
@@ -959,6 +964,15 @@ namespace XDealingServerDispatcher
                 OrderAction action = (OrderAction)reader.ReadByte();
                 decimal amount = reader.ReadDecimal();
                 double price = reader.ReadDouble();
+                if (layer != null)
+                {
+                    int index = Interlocked.Increment(ref lastOrderIndex);
+                    lock (layer.pendingOrders)
+                    {
+                        layer.pendingOrders[index] = new PendingOrderInfo(index, id, action, amount, amount, price);
+                    }
+                }
+
                 layer?.OnReplicatedOrder(action, id, amount, price);
             }
 

@@ -345,7 +345,7 @@ static class Program
             if (positions.ContainsKey((s.User, c.Name))) SendPosition(s.User, c.Name);
         }
 
-        Order[] mine = book.Where(o => o.Owner == s.User && added.Contains(o.Security)).ToArray();
+        Order[] mine = book.Where(o => o.Owner == s.User && s.Layers.Contains(o.Security)).ToArray();
         s.Write(FrameKind.ReplicationData, w =>
         {
             w.Write(mine.Length);
@@ -415,7 +415,7 @@ static class Program
             r.ReadByte();
             StopOrder stop = stops.Find(o => o.Id == index && o.Owner == s.User && o.Security == security);
             stops.Remove(stop);
-            Reply(s, 4, index, security, index, stop == null ? "no such stop order" : null, stop ?? new StopOrder(), 2);
+            Reply(s, 4, index, security, index, stop == null ? "no such stop order" : null, stop ?? new StopOrder(), (byte)(stop == null ? 3 : 2));
         }
     }
 

@@ -61,6 +61,7 @@ class Terminal : IApplication, ILog, IModuleEventsReceiver, IDispatcherSlotEvent
         dispatcher = new XDDispatcherSlot.XDDispatcher(new byte[0]);
         dispatcher.AcceptApplication(this);
         dispatcher.AddModuleEventsReceiver(this);
+        dispatcher.ServersInfoListChanged += list => Print($"{list.Count} servers listed");
         dispatcher.Start();
         Print($"{dispatcher.ModuleName}, id {dispatcher.ModuleID}, version {dispatcher.Version}, {dispatcher.SlotsCount} slots");
         for (int i = 0; i < dispatcher.SlotsCount; i++)
@@ -69,7 +70,6 @@ class Terminal : IApplication, ILog, IModuleEventsReceiver, IDispatcherSlotEvent
             dispatcher.GetSlot(i).ServerInfoChanged += (slot, info) => Print($"{slot.Text}: server {info?.Name}");
         }
 
-        dispatcher.ServersInfoListChanged += list => Print($"{list.Count} servers listed");
         Show("slots");
         Print("type help for the commands");
         for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
@@ -88,7 +88,7 @@ class Terminal : IApplication, ILog, IModuleEventsReceiver, IDispatcherSlotEvent
         dispatcher.Stop();
     }
 
-    const string Help = @"slots | servers | refresh | server SLOT N | login SLOT ACCOUNT PASSWORD | savepassword SLOT on|off
+    const string Help = @"slots | servers | server SLOT N | login SLOT ACCOUNT PASSWORD | savepassword SLOT on|off
 autoconnect SLOT on|off | connect SLOT | disconnect SLOT | state SLOT | contracts SLOT | account SLOT
 subaccount|wallet|currency|loglevel SLOT VALUE | passwd SLOT OLD NEW | pool SLOT SUM
 viewonly SLOT on|off | resetportfolio SLOT on|off | control MILLISECONDS on|off | analog on|off
