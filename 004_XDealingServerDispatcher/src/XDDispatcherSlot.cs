@@ -971,9 +971,9 @@ namespace XDealingServerDispatcher
                     {
                         layer.pendingOrders[index] = new PendingOrderInfo(index, id, action, amount, amount, price);
                     }
-                }
 
-                layer?.OnReplicatedOrder(action, id, amount, price);
+                    layer.OnReplicatedOrder(action, id, amount, price);
+                }
             }
 
             isReplicationDone = true;
