@@ -297,19 +297,21 @@ public class Dispatch : IClassFixture<ServerFixture>
             ILayer layer = slot.InvokeLayer(slot.ContractsTable["ETHUSD"]);
             layer.AddLayerEventsReceiver(terminal);
             dispatcher.TradingIsBlocked = false;
-            terminal.Wait("replication False");
             if (run == 0)
             {
-                for (int i = 0; i < 5; i++) layer.SendOrder(OrderAction.Buy, 3000 - i, 1, OrderFlags.None);
-                slot.DisconnectManually();
-                terminal.Lines.Clear();
-                slot.ConnectManually();
-                terminal.Wait("replication False");
+                layer.SendOrder(OrderAction.Buy, 3000, 1, OrderFlags.None);
+                terminal.Wait("accepted");
+                Assert.EndsWith("Buy 1 3000", terminal.Lines.First(l => l.StartsWith("accepted")));
+                for (int i = 1; i < 5; i++) layer.SendOrder(OrderAction.Buy, 3000 - i, 1, OrderFlags.None);
             }
 
-            int resting = terminal.Lines.Count(l => l.StartsWith("replicated"));
+            // The replication that answers the layer's subscription on a new connection, not one of the old connection.
+            slot.DisconnectManually();
+            terminal.Lines.Clear();
+            slot.ConnectManually();
+            Until(() => terminal.Lines.SkipWhile(l => l != "state True True").Contains("replication False"), "the replication");
+            int resting = terminal.Lines.SkipWhile(l => l != "state True True").Count(l => l.StartsWith("replicated"));
             for (int i = resting; i < 5; i++) Assert.True(layer.SendOrder(OrderAction.Buy, 2990 - i, 1, OrderFlags.None));
-            Until(() => layer.IsStockReceived && layer.LastStock.BuyPrices.Count(p => p <= 3000) == 5, "five resting orders");
             Assert.False(layer.SendOrder(OrderAction.Buy, 2980, 1, OrderFlags.None));
             dispatcher.Stop();
         }

@@ -299,6 +299,27 @@ namespace XDealingServerDispatcher
             connectedEvent.Reset();
             connectionTimer.Stop();
             ResetReaders();
+            lock (layersLock)
+            {
+                foreach (XDLayer layer in layers)
+                {
+                    DropPendingOrders(layer, false);
+                }
+            }
+        }
+        /// <summary>
+        /// Drops a layer's orders that the server has confirmed, or else its sends still awaiting their reply.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void DropPendingOrders(XDLayer layer, bool confirmed)
+        {
+            lock (layer.pendingOrders)
+            {
+                foreach (PendingOrderInfo order in layer.pendingOrders.Values.Where(o => (o.orderId != 0) == confirmed).ToList())
+                {
+                    layer.pendingOrders.Remove(order.orderIndex);
+                }
+            }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void CloseConnection()
@@ -949,11 +970,7 @@ namespace XDealingServerDispatcher
             isReplicationDone = false;
             foreach (XDLayer layer in all)
             {
-                lock (layer.pendingOrders)
-                {
-                    layer.pendingOrders.Clear();
-                }
-
+                DropPendingOrders(layer, true);
                 layer.OnReplicationBegin();
             }
 
@@ -1178,10 +1195,13 @@ namespace XDealingServerDispatcher
                 lock (layer.pendingOrders)
                 {
                     layer.pendingOrders.TryGetValue(index, out order);
-                    layer.pendingOrders.Remove(index);
                     if (ok)
                     {
                         layer.pendingOrders[index] = new PendingOrderInfo(index, id, order.orderAction, order.orderAmount, order.remainAmount, order.orderPrice);
+                    }
+                    else
+                    {
+                        layer.pendingOrders.Remove(index);
                     }
                 }
 
