@@ -10,20 +10,35 @@ namespace FluentRequest
     /// </summary>
     public abstract class RequestArranger
     {
-        private readonly RequestRuleBook ruleBook;
+        private readonly object configureLock = new object();
+        private RequestRuleBook ruleBook;
         private bool configured;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EnsureConfigured()
         {
-            // Configure runs at most once per instance; later calls reuse the filled rule book.
-            if (configured)
+            // Configure completes at most once per instance, one thread at a time; later calls reuse
+            // the filled rule book. A Configure that throws leaves an empty book, so the next call
+            // runs it again from the start.
+            lock (configureLock)
             {
-                return;
-            }
+                if (configured)
+                {
+                    return;
+                }
 
-            Configure(ruleBook);
-            configured = true;
+                try
+                {
+                    Configure(ruleBook);
+                }
+                catch
+                {
+                    ruleBook = new RequestRuleBook();
+                    throw;
+                }
+
+                configured = true;
+            }
         }
         
         protected abstract void Configure(IRequestRuleBook storage);
