@@ -10,22 +10,21 @@ using FluentRequest.Parameters.Query;
 using FluentRequest.Parameters.Header;
 using FluentRequest.Parameters;
 using FluentRequest.Rules;
-using ResourceStrings = FluentRequest.Internal.StringTable;
 
 namespace FluentRequest.Internal
 {
-    internal sealed class RequestContent : global::FluentRequest.IRequestContent
+    internal sealed class RequestContent : IRequestContent
     {
-        private readonly global::FluentRequest.RequestMethod method;
+        private readonly RequestMethod method;
         private readonly string endPoint;
-        private readonly global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query;
-        private readonly global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers;
-        private readonly global::FluentRequest.Parameters.Body.BodyParameter body;
+        private readonly IReadOnlyList<QueryParameter> query;
+        private readonly IReadOnlyList<HeaderParameter> headers;
+        private readonly BodyParameter body;
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public RequestContent(global::FluentRequest.RequestMethod method, string endPoint, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query, global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers, global::FluentRequest.Parameters.Body.BodyParameter body)
+        public RequestContent(RequestMethod method, string endPoint, IReadOnlyList<QueryParameter> query, IReadOnlyList<HeaderParameter> headers, BodyParameter body)
         {
-            global::FluentRequest.Accessors.InitializationHelper.Initialize();
+            Accessors.InitializationHelper.Initialize();
             this.method = method;
             this.endPoint = endPoint;
             this.query = query;
@@ -51,7 +50,7 @@ namespace FluentRequest.Internal
             }
         }
 
-        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> Query
+        public IReadOnlyList<QueryParameter> Query
         {
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
@@ -60,7 +59,7 @@ namespace FluentRequest.Internal
             }
         }
 
-        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> Headers
+        public IReadOnlyList<HeaderParameter> Headers
         {
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
@@ -69,7 +68,7 @@ namespace FluentRequest.Internal
             }
         }
 
-        public global::FluentRequest.Parameters.Body.BodyParameter Body
+        public BodyParameter Body
         {
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
@@ -82,14 +81,14 @@ namespace FluentRequest.Internal
         /// A new list is built on each read, so callers may modify it without touching this
         /// content.
         /// </summary>
-        public global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.RequestParameter> AllParameters
+        public IReadOnlyList<RequestParameter> AllParameters
         {
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
                 // Capacity is exact: every query and header entry plus one slot when a body
                 // exists, so the list never grows.
-                global::System.Collections.Generic.List<global::FluentRequest.Parameters.RequestParameter> parameters = new global::System.Collections.Generic.List<global::FluentRequest.Parameters.RequestParameter>(Query.Count + Headers.Count + (Body == null ? 0 : 1));
+                List<RequestParameter> parameters = new List<RequestParameter>(Query.Count + Headers.Count + (Body == null ? 0 : 1));
                 // Order is fixed as query parameters, then headers, then the body last when
                 // present.
                 parameters.AddRange(Query);
@@ -108,18 +107,18 @@ namespace FluentRequest.Internal
     /// Immutable per-type rule produced by RequestRuleBuilder.Build; one instance serves every
     /// request of type T.
     /// </summary>
-    internal sealed class RequestRule<T> : global::FluentRequest.Accessors.IRequestContentBuilder<T>
+    internal sealed class RequestRule<T> : Accessors.IRequestContentBuilder<T>
     {
         private readonly string endPoint;
-        private readonly global::FluentRequest.RequestMethod method;
-        private readonly global::FluentRequest.Accessors.IQueryMapper<T> queryMapper;
-        private readonly global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper;
-        private readonly global::FluentRequest.CompoundHeaderMapper<T> headerMappers;
+        private readonly RequestMethod method;
+        private readonly Accessors.IQueryMapper<T> queryMapper;
+        private readonly IBodyMapper<T> bodyMapper;
+        private readonly CompoundHeaderMapper<T> headerMappers;
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public RequestRule(string endPoint, global::FluentRequest.RequestMethod method, global::FluentRequest.Accessors.IQueryMapper<T> queryMapper, global::FluentRequest.Mapping.IBodyMapper<T> bodyMapper, global::FluentRequest.CompoundHeaderMapper<T> headerMappers)
+        public RequestRule(string endPoint, RequestMethod method, Accessors.IQueryMapper<T> queryMapper, IBodyMapper<T> bodyMapper, CompoundHeaderMapper<T> headerMappers)
         {
-            global::FluentRequest.Accessors.InitializationHelper.Initialize();
+            Accessors.InitializationHelper.Initialize();
             this.endPoint = endPoint;
             this.method = method;
             this.queryMapper = queryMapper;
@@ -128,16 +127,16 @@ namespace FluentRequest.Internal
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public global::FluentRequest.IRequestContent Build(T request)
+        public IRequestContent Build(T request)
         {
             // Query and body are built before headers because header mappers receive both, for
             // example to derive headers from the final body.
-            global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Query.QueryParameter> query = queryMapper.CreateQuery(request);
-            global::FluentRequest.Parameters.Body.BodyParameter body = bodyMapper.CreateBodyFor(request);
+            IReadOnlyList<QueryParameter> query = queryMapper.CreateQuery(request);
+            BodyParameter body = bodyMapper.CreateBodyFor(request);
             // A null mapper set means no header rules were registered; an empty array is then used
             // so Headers is never null.
-            global::System.Collections.Generic.IReadOnlyList<global::FluentRequest.Parameters.Header.HeaderParameter> headers = headerMappers?.CreateHeaders(request, endPoint, method, query, body) ?? new global::FluentRequest.Parameters.Header.HeaderParameter[0];
-            return new global::FluentRequest.Internal.RequestContent(method, endPoint, query, headers, body);
+            IReadOnlyList<HeaderParameter> headers = headerMappers?.CreateHeaders(request, endPoint, method, query, body) ?? new HeaderParameter[0];
+            return new RequestContent(method, endPoint, query, headers, body);
         }
     }
 
@@ -155,9 +154,9 @@ namespace FluentRequest.Internal
         private readonly FluentRequest.Accessors.IGenericStringifier context;
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public RequestRuleBuilder(global::FluentRequest.Accessors.IGenericStringifier context)
+        public RequestRuleBuilder(Accessors.IGenericStringifier context)
         {
-            global::FluentRequest.Accessors.InitializationHelper.Initialize();
+            Accessors.InitializationHelper.Initialize();
             this.context = context;
         }
 
@@ -184,7 +183,7 @@ namespace FluentRequest.Internal
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FluentRequest.Rules.IRequestRuleBuilder<T> HasEndpoint(string endpoint)
         {
-            endPoint = endpoint ?? throw new System.ArgumentNullException(ResourceStrings.Get(0));
+            endPoint = endpoint ?? throw new System.ArgumentNullException(StringTable.Get(0));
             return this;
         }
 
@@ -198,7 +197,7 @@ namespace FluentRequest.Internal
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FluentRequest.Rules.IRequestRuleBuilder<T> HasBodyBuiltBy(FluentRequest.Mapping.IBodyMapper<T> mapper)
         {
-            bodyMapper = mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20));
+            bodyMapper = mapper ?? throw new System.ArgumentNullException(StringTable.Get(20));
             return this;
         }
 
@@ -216,7 +215,7 @@ namespace FluentRequest.Internal
         {
             if (selector == null)
             {
-                throw new System.ArgumentNullException(ResourceStrings.Get(36));
+                throw new System.ArgumentNullException(StringTable.Get(36));
             }
 
             // The returned builder is stored before the caller finishes configuring it; its
@@ -238,7 +237,7 @@ namespace FluentRequest.Internal
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FluentRequest.Rules.IRequestRuleBuilder<T> HasHeadersBuiltBy(FluentRequest.Mapping.IHeaderMapper<T> mapper)
         {
-            GetHeaderMappers().Add(mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20)));
+            GetHeaderMappers().Add(mapper ?? throw new System.ArgumentNullException(StringTable.Get(20)));
             return this;
         }
 
@@ -247,24 +246,23 @@ namespace FluentRequest.Internal
         {
             // An untyped mapper is adapted to T; it is added after the null check, so a null never
             // enters the list.
-            GetHeaderMappers().Add((mapper ?? throw new System.ArgumentNullException(ResourceStrings.Get(20))).AsTyped<T>());
+            GetHeaderMappers().Add((mapper ?? throw new System.ArgumentNullException(StringTable.Get(20))).AsTyped<T>());
             return this;
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FluentRequest.Internal.RequestRule<T> Build()
         {
-            string endPointValue = endPoint;
-            if (endPointValue == null)
+            if (endPoint == null)
             {
                 // An endpoint is the only required setting; Build fails here if HasEndpoint was
                 // never called.
-                throw new System.InvalidOperationException(ResourceStrings.Get(72));
+                throw new System.InvalidOperationException(StringTable.Get(72));
             }
 
             // Without HasMethod the method falls back to the enum's default value rather than
             // failing.
-            global::FluentRequest.RequestMethod methodValue = method.GetValueOrDefault();
+            RequestMethod methodValue = method.GetValueOrDefault();
             FluentRequest.Accessors.IQueryMapper<T> queryMapper;
             FluentRequest.Mapping.IBodyMapper<T> bodyMapperValue;
             FluentRequest.CompoundHeaderMapper<T> headerMapperSet;
@@ -279,13 +277,13 @@ namespace FluentRequest.Internal
                 queryMapper = new NullQueryMapper<T>();
             }
 
-            // Missing body configuration becomes an empty body mapper, so CreateContent can call
+            // Missing body configuration becomes an empty body mapper, so RequestRule.Build can call
             // it unconditionally.
             bodyMapperValue = bodyMapper ?? new NullBodyMapper<T>();
-            // Left null when no header rule exists; CreateContent handles that case with an empty
+            // Left null when no header rule exists; RequestRule.Build handles that case with an empty
             // header list.
             headerMapperSet = headerMappers == null ? null : new CompoundHeaderMapper<T>(headerMappers);
-            return new FluentRequest.Internal.RequestRule<T>(endPointValue, methodValue, queryMapper, bodyMapperValue, headerMapperSet);
+            return new FluentRequest.Internal.RequestRule<T>(endPoint, methodValue, queryMapper, bodyMapperValue, headerMapperSet);
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
