@@ -105,7 +105,7 @@ namespace FluentRequest.Internal
             TValue value = this.valueAccessor(request);
             // With skipDefaults, a value equal to default(TValue) yields no parameter, for example
             // 0 for int, null for references and false for bool.
-            if (!this.skipDefaults || !System.Collections.Generic.EqualityComparer<TValue>.Default.Equals(value, default(TValue)))
+            if (!this.skipDefaults || !EqualityComparer<TValue>.Default.Equals(value, default(TValue)))
             {
                 return new QueryParameter(this.Name, this.serializer(value));
             }
@@ -160,7 +160,7 @@ namespace FluentRequest.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IQueryParameterBuilder<TRequest, TValue> SerializedUsing(Func<TValue, string> serializer)
         {
-            this.serializer = (serializer ?? throw new ArgumentNullException(StringTable.Get(234)));
+            this.serializer = serializer ?? throw new ArgumentNullException(StringTable.Get(234));
             return this;
         }
 
@@ -173,7 +173,7 @@ namespace FluentRequest.Internal
             }
 
             // The last SerializedUsing call wins, whichever overload it uses.
-            this.serializer = new Func<TValue, string>(stringifier.Stringify);
+            this.serializer = stringifier.Stringify;
             return this;
         }
 
@@ -195,12 +195,12 @@ namespace FluentRequest.Internal
         {
             // An explicit WithName wins; otherwise the name comes from the accessed member, for
             // example r => r.Page gives "Page".
-            string text = this.name ?? this.GetMemberName();
+            string name = this.name ?? this.GetMemberName();
             // Without a custom serializer, the shared formatter's Stringify for TValue is used.
-            Func<TValue, string> func = this.serializer ?? new Func<TValue, string>(this.formatter.Stringify<TValue>);
+            Func<TValue, string> serializer = this.serializer ?? this.formatter.Stringify<TValue>;
             // The expression is compiled on every CreateMapper call, so the builder should be built
             // only once.
-            return new PropertyQueryParameterRule<TRequest, TValue>(text, func, this.valueExpression.Compile(), this.skipDefaults);
+            return new PropertyQueryParameterRule<TRequest, TValue>(name, serializer, this.valueExpression.Compile(), this.skipDefaults);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -175,9 +175,9 @@ namespace FluentRequest.Internal
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private System.Collections.Generic.List<FluentRequest.Mapping.IHeaderMapper<T>> GetHeaderMappers()
+        private List<FluentRequest.Mapping.IHeaderMapper<T>> GetHeaderMappers()
         {
-            return headerMappers ?? (headerMappers = new System.Collections.Generic.List<FluentRequest.Mapping.IHeaderMapper<T>>());
+            return headerMappers ?? (headerMappers = new List<FluentRequest.Mapping.IHeaderMapper<T>>());
         }
 
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
