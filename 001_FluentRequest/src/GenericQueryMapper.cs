@@ -34,12 +34,10 @@ namespace FluentRequest
 
         public IReadOnlyList<QueryParameter> CreateQuery(TRequest request)
         {
-            QueryParameter[] queryParameters = _factories
+            return _factories
                 .Select(factory => factory.CreateParameter(request))
                 .Where(parameter => parameter != null)
                 .ToArray();
-
-            return queryParameters;
         }
 
     }
