@@ -1194,7 +1194,12 @@ namespace XDealingServerDispatcher
                 PendingOrderInfo order;
                 lock (layer.pendingOrders)
                 {
-                    layer.pendingOrders.TryGetValue(index, out order);
+                    // A send dropped with its connection reports nothing; the next replication brings the order.
+                    if (!layer.pendingOrders.TryGetValue(index, out order))
+                    {
+                        return;
+                    }
+
                     if (ok)
                     {
                         layer.pendingOrders[index] = new PendingOrderInfo(index, id, order.orderAction, order.orderAmount, order.remainAmount, order.orderPrice);
